@@ -335,12 +335,12 @@ namespace TortaRa
                         requestText = string.Format("client_id={0}&client_secret={1}&token={2}&token_type_hint={3}", ServerDetails.ClientId, ServerDetails.ClientSecret, token.RefreshToken, "refresh_token");
                         tokenContent = new StringContent(requestText);
                         tokenContent.Headers.ContentType = new MediaTypeHeaderValue("application/x-www-form-urlencoded");
-                        return HttpMethods.ExecuteRequest(ServerDetails.LogoutEndPointUrl, tokenContent);
+                        results = HttpMethods.ExecuteRequest(ServerDetails.LogoutEndPointUrl, tokenContent);
                     }
-                    else
-                    {
-                        return results;
-                    }
+
+                    // Both revocations succeeded, so the session's token file goes too.
+                    Token.DeleteTokenFile();
+                    return results;
 
             }
             return null;

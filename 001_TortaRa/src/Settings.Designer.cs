@@ -15,7 +15,7 @@ namespace TortaRa {
         
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("(?<!\\\"periodKey\\\"\\s*:\\s*)\\\"(-?[1-9]\\d+(?:\\.\\d+)?|false|true|0\\.\\d+|0)" +
+        [global::System.Configuration.DefaultSettingValueAttribute("(?<!\\\"periodKey\\\"\\s*:\\s*)\\\"(-?[1-9]\\d*(?:\\.\\d+)?|false|true|0\\.\\d+|0)" +
             "\\\"")]
         public string JsonRegEx {
             get {

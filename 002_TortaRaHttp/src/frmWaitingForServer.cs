@@ -1,0 +1,29 @@
+using System.Windows.Forms;
+
+namespace TortaRa.Http
+{
+    /// <summary>
+    /// Shown while a request to the server runs. The callers block the UI thread and repaint the
+    /// window themselves between their waits.
+    /// </summary>
+    public partial class frmWaitingForServer : Form
+    {
+        private readonly int maximumRetries;
+
+        public frmWaitingForServer(int maximumRetries, string message)
+        {
+            InitializeComponent();
+            this.maximumRetries = maximumRetries;
+            lblMessage.Text = message;
+        }
+
+        /// <summary>
+        /// Shows which retry of the maximum is running.
+        /// </summary>
+        public void SetRetry(int retry)
+        {
+            lblRetry.Text = string.Format("Retry {0} of {1}", retry, maximumRetries);
+            Refresh();
+        }
+    }
+}
