@@ -18,12 +18,13 @@ namespace TortaRa.Http
         }
 
         /// <summary>
-        /// Shows which retry of the maximum is running.
+        /// Shows which retry of the maximum is running. The pending paints are handled here,
+        /// because the callers sleep on the UI thread between retries.
         /// </summary>
         public void SetRetry(int retry)
         {
             lblRetry.Text = string.Format("Retry {0} of {1}", retry, maximumRetries);
-            Refresh();
+            Application.DoEvents();
         }
     }
 }
