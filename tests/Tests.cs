@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -113,7 +112,7 @@ namespace TortaRa.Tests
 
             // Obtained 3500 s ago with a 3600 s lifetime: inside the 300 s before expiry.
             long aged = (long)(DateTime.UtcNow.AddSeconds(-3500) - new DateTime(1970, 1, 1)).TotalMilliseconds;
-            WriteToken(TokenFile, Regex.Replace(ReadToken(TokenFile), @"Date\(\d+", "Date(" + aged));
+            WriteToken(TokenFile, Regex.Replace(ReadEncoded(TokenFile), @"Date\(\d+", "Date(" + aged));
             Expect(Run("TortaRa.exe", Quote(request)) == 0, "exit code 0 after the refresh");
             Has(Response(request), "\taccess:\tuser");
             Expect(SavedToken().AccessToken != token.AccessToken, "the refreshed token is saved");
@@ -144,8 +143,7 @@ namespace TortaRa.Tests
             Expect(Run("TortaRa.exe", Quote(request)) == 0, "exit code 0");
             byte[] saved = File.ReadAllBytes(backup);
             Expect(!Encoding.ASCII.GetString(saved).Contains("ClientID="), "the backup is encoded");
-            Has((string)SharedDll.GetMethod("GetValueFrom", new[] { typeof(byte[]) }).Invoke(null, new object[] { saved }),
-                "ClientID=", "ServerToken=", "BaseURL=http://127.0.0.1:8917/api/", "LogoutURL=http://127.0.0.1:8917/oauth/revoke");
+            Has(ReadEncoded(backup), "ClientID=", "ServerToken=", "BaseURL=http://127.0.0.1:8917/api/", "LogoutURL=http://127.0.0.1:8917/oauth/revoke");
 
             string down = Write("server-down", Xml("GET", "Open", "").Replace(":8917/", ":8918/"));
             string windows;
@@ -346,7 +344,8 @@ namespace TortaRa.Tests
                                  taxEntity, userId, accessToken, expiresIn, (long)(obtainedUtc - new DateTime(1970, 1, 1)).TotalMilliseconds);
         }
 
-        static string ReadToken(string path)
+        // Decodes a file written through SharedDll (the token file, "Server Details.bak").
+        static string ReadEncoded(string path)
         {
             return (string)SharedDll.GetMethod("GetValueFrom", new[] { typeof(byte[]) }).Invoke(null, new object[] { File.ReadAllBytes(path) });
         }
