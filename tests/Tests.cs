@@ -66,10 +66,10 @@ namespace TortaRa.Tests
 
         public static void Job2_PostSendsMainBodyAsJson()
         {
-            string request = Write("post", Xml("POST", "Open", "<qty>12</qty><one>5</one><neg>-3.5</neg><zero>0</zero><frac>0.25</frac><flag>true</flag><code>012</code><periodKey>2024</periodKey><name>abc</name>"));
+            string request = Write("post", Xml("POST", "Open", "<qty>12</qty><one>5</one><neg>-3.5</neg><zero>0</zero><frac>0.25</frac><flag>true</flag><code>012</code><periodKey>2024</periodKey><taxYear>2024</taxYear><name>abc</name>"));
             Expect(Run("TortaRa.exe", Quote(request)) == 0, "exit code 0");
             Has(Response(request), "\tmethod:\tPOST", "\t\tqty:\tInteger", "\t\tone:\tInteger", "\t\tneg:\tFloat", "\t\tzero:\tInteger", "\t\tfrac:\tFloat",
-                "\t\tflag:\tBoolean", "\t\tcode:\tString", "\t\tperiodKey:\tString", "\t\tname:\tString");
+                "\t\tflag:\tBoolean", "\t\tcode:\tString", "\t\tperiodKey:\tString", "\t\ttaxYear:\tInteger", "\t\tname:\tString");
 
             string empty = Write("post-empty", Xml("POST", "Open", ""));
             Expect(Run("TortaRa.exe", Quote(empty)) == 0, "exit code 0 with an empty MainBody");
@@ -85,8 +85,9 @@ namespace TortaRa.Tests
 
         public static void Job4_UserAccessAuthorizesSavesAndRefreshesToken()
         {
+            const string scopes = "<Scope>ledger:read</Scope><Scope>ledger:write</Scope>";
             File.Delete(TokenFile);
-            Load(Xml("GET", "User", ""));
+            Load(Xml("GET", "User", "", scopes));
             // Mono's WebBrowser has no engine to follow the sign-in page, so the test signs in as
             // the page would and raises the browser's Navigating event with the redirect it got.
             System.Windows.Forms.Timer signIn = new System.Windows.Forms.Timer { Interval = 200 };
@@ -105,8 +106,9 @@ namespace TortaRa.Tests
             signIn.Dispose();
             Expect(!Encoding.ASCII.GetString(File.ReadAllBytes(TokenFile)).Contains(token.AccessToken), "the token file is encoded");
             Expect(SavedToken().AccessToken == token.AccessToken, "the token file reads back");
+            Expect(token.Scope == "ledger:read ledger:write", "the token is granted both scopes; scope: " + token.Scope);
 
-            string request = Write("user", Xml("GET", "User", ""));
+            string request = Write("user", Xml("GET", "User", "", scopes));
             Expect(Run("TortaRa.exe", Quote(request)) == 0, "exit code 0 with the saved token");
             Has(Response(request), "\taccess:\tuser");
 
@@ -158,9 +160,9 @@ namespace TortaRa.Tests
             Expect(Run("TortaRa.exe", Quote(broken), "OK") == 13, "exit code 13 for XML that is not well-formed");
             Has(Response(broken), "Status Code: 13 (Data Error)", "ErrorDetails: Xml Exception");
 
-            string invalid = Write("invalid", Xml("GET", "Open", "").Replace("<Method>GET</Method>", ""));
+            string invalid = Write("invalid", Xml("GET", "Open", "", "<Unknown/>"));
             Expect(Run("TortaRa.exe", Quote(invalid), "OK") == 13, "exit code 13 for a schema error");
-            Has(Response(invalid), "Status Code: 13 (Data Error)", "Method");
+            Has(Response(invalid), "Status Code: 13 (Data Error)", "Unknown");
         }
 
         public static void Job7_HttpErrorWithJsonWritesItsFields()
@@ -356,12 +358,13 @@ namespace TortaRa.Tests
             ServerDetails.TokenFile.Refresh();
         }
 
-        // Signs in at the stand-in's authorize URL as its page would and returns the redirect.
+        // Signs in at the authorization URL that Token gives the page, as the page would, and
+        // returns the redirect.
         static Uri SignIn()
         {
             using (HttpClient client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
             {
-                string url = string.Format("{0}?client_id={1}&redirect_uri={2}&response_type=code", ServerDetails.AuthorizationEndPoint, ServerDetails.ClientId, Uri.EscapeDataString(ServerDetails.AuthorizationCodeRedirectURL.ToString()));
+                Uri url = (Uri)typeof(Token).GetMethod("GenerateAuthorizationCodeRequest", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
                 return client.GetAsync(url).Result.Headers.Location;
             }
         }

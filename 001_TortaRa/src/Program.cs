@@ -302,12 +302,7 @@ namespace TortaRa
                         // Each match is replaced by its group-1 text without the quotes. With the
                         // default pattern, "qty": "12" becomes "qty": 12, and true/false lose
                         // their quotes too.
-                        var matches = Regex.Matches(requestParameters, Settings.Default.JsonRegEx);
-
-                        foreach (Match match in matches)
-                        {
-                            requestParameters = requestParameters.Replace(match.Value, match.Groups[1].Value);
-                        }
+                        requestParameters = Regex.Replace(requestParameters, Settings.Default.JsonRegEx, "$1");
                     }
 
                     StringContent postParamsContent = new StringContent(requestParameters);
