@@ -333,7 +333,7 @@ namespace TortaRa
                         results = HttpMethods.ExecuteRequest(ServerDetails.LogoutEndPointUrl, tokenContent);
                     }
 
-                    // Both revocations succeeded, so the session's token file goes too.
+                    // Every revocation sent succeeded (a failed one throws), so the session's token file goes too.
                     Token.DeleteTokenFile();
                     return results;
 
