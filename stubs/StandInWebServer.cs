@@ -10,7 +10,7 @@
  *   /oauth/authorize  plain sign-in stand-in: redirects to the redirect URL with a fresh code
  *   /oauth/redirect   AuthorizationCodeRedirectURL
  *   /oauth/token      a code or refresh token it issued -> a new token; 400 otherwise
- *   /oauth/revoke     LogoutURL: revokes the token it is given
+ *   /oauth/revoke     LogoutURL: revokes the token it is given, for this server's client only
  * Usage: mono StandInWebServer.exe [port]   (default port 8917)
  */
 using System;
@@ -83,6 +83,8 @@ namespace StandInWebServer
                 Send(response, 200, "text/html", "<html><head><title>Authorized</title></head><body>The authorization is complete.</body></html>");
             else if (path == "/oauth/token" && request.HttpMethod == "POST")
                 SendToken(response, form);
+            else if (path == "/oauth/revoke" && request.HttpMethod == "POST" && (form["client_id"] != ClientId || form["client_secret"] != ClientSecret))
+                SendJson(response, 401, new JObject { ["code"] = "INVALID_CREDENTIALS", ["message"] = "The client is not one this server knows" });
             else if (path == "/oauth/revoke" && request.HttpMethod == "POST")
             {
                 bool revoked = AccessTokens.Remove(form["token"] ?? "") | RefreshTokens.Remove(form["token"] ?? "");

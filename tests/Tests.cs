@@ -1,9 +1,11 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -27,6 +29,7 @@ namespace TortaRa.Tests
         static readonly string Work = Path.Combine(Path.GetTempPath(), "TortaRa.Tests." + Guid.NewGuid().ToString("N"));
         static readonly string TokenFile = Path.Combine(Work, "token.dat");
         static readonly Type SharedDll = typeof(Token).Assembly.GetType("TortaRa.Http.SharedDll");
+        static readonly SettingsBase HttpSettings = (SettingsBase)typeof(Token).Assembly.GetType("TortaRa.Http.Properties.Settings").GetProperty("Default").GetValue(null);
         static Process server;
 
         [STAThread]
@@ -59,9 +62,9 @@ namespace TortaRa.Tests
 
         public static void Job1_GetWithOpenAccessWritesResponse()
         {
-            string request = Write("get", Xml("GET", "Open", "<a>1</a><b>x y</b>"));
+            string request = Write("get", Xml("GET", "Open", "<a>1</a><b>x y</b><c>José</c>"));
             Expect(Run("TortaRa.exe", Quote(request)) == 0, "exit code 0");
-            Has(Response(request), "Http Status Code:\t200 (OK)", "X-CorrelationId:\t", "\tmethod:\tGET", "\taccess:\topen", "\t\ta:\t1", "\t\tb:\tx y");
+            Has(Response(request), "Http Status Code:\t200 (OK)", "X-CorrelationId:\t", "\tmethod:\tGET", "\taccess:\topen", "\t\ta:\t1", "\t\tb:\tx y", "\t\tc:\tJosé");
         }
 
         public static void Job2_PostSendsMainBodyAsJson()
@@ -135,6 +138,10 @@ namespace TortaRa.Tests
 
             Run("TortaRa.exe", Quote(request), "OK");
             Has(Response(request), "Status Code: -1 (Unexpected)", "Session most probably has already ended");
+
+            // The server refuses a client it does not know with INVALID_CREDENTIALS.
+            Load(Xml("LOGOUT", "Open", ""));
+            Throws(() => HttpMethods.ExecuteRequest(ServerDetails.LogoutEndPointUrl, new StringContent("client_id=someone&client_secret=else&token=T")), new UnauthorizedAccessException().Message);
         }
 
         public static void Job6_ServerConfigurationIsReadDecodedAndBackedUp()
@@ -152,6 +159,19 @@ namespace TortaRa.Tests
             Run("TortaRa.exe", Quote(down), out windows, "OK");
             Has(windows, "Reading server configuration details.....", "Retry 1 of 3", "Retry 2 of 3", "Retry 3 of 3");
             Has(Response(down), "Status Code: -1 (Unexpected)", "Connection refused");
+
+            // A server that never answers, or answers HEAD but never sends the configuration.
+            object timeout = HttpSettings["RequestTimeout"];
+            HttpSettings["RequestTimeout"] = 1000;
+            try
+            {
+                foreach (bool answerHead in new[] { false, true })
+                    Throws(() => Load(Xml("GET", "Open", "").Replace(":8917/", ":" + SilentServer(answerHead) + "/")), new TimeoutException().Message);
+            }
+            finally
+            {
+                HttpSettings["RequestTimeout"] = timeout;
+            }
         }
 
         public static void Job7_InvalidRequestIsDataError()
@@ -203,6 +223,8 @@ namespace TortaRa.Tests
         {
             string user = Path.Combine(Work, "user", "EvviRio", "TortaRa.ini");
             string allUsers = Path.Combine(Work, "all", "EvviRio", "TortaRa.ini");
+            // Nothing is installed yet and both folders are absent: there is nothing to delete.
+            InstallUtil("/u ");
             InstallUtil("");
             Has(File.ReadAllText(user), "[TortaRa]", "EXE=" + Path.Combine(Bin, "TortaRa.exe"), "TortaRaVersion=");
             Expect(File.ReadAllText(allUsers) == File.ReadAllText(user), "the file is copied for all users");
@@ -221,6 +243,19 @@ namespace TortaRa.Tests
             Run(Path.Combine(folder, "TortaRaStub.exe"), Quote(request), out windows, "OK");
             Has(windows, "(Unexpected Exception)");
             Has(Response(request), "Status Code: 0x80070002 (Unexpected)", "TortaRaTestStub failed, reason: -", "Could not locate Web Server StandInWebServer.exe");
+
+            // With the server beside it, the stub starts it, stops at Mono's WaitForInputIdle (see
+            // README) and closes the server again.
+            Stop(server);
+            string started = Write("stub-server", Xml("GET", "Open", ""));
+            Run(Path.Combine(Bin, "TortaRaStub.exe"), Quote(started), "OK");
+            Has(Response(started), "Starting of the Web Sever did not respond in timely manner");
+            Thread.Sleep(1000);
+            bool closed = false;
+            try { new TcpClient("127.0.0.1", 8917).Close(); } catch (SocketException) { closed = true; }
+            server = Start("StandInWebServer.exe", "");
+            Thread.Sleep(2000);
+            Expect(closed, "the web server is closed");
         }
 
         public static void ResultsCollectionReplacesAndPrints()
@@ -288,7 +323,6 @@ namespace TortaRa.Tests
 
             Load(Xml("GET", "Open", "").Replace("<ProxyAddress/><ProxyPort/>", "<ProxyAddress>proxy.invalid</ProxyAddress><ProxyPort>3128</ProxyPort><ProxyUseDefaultCredentials>true</ProxyUseDefaultCredentials>"));
             Expect(ServerDetails.Proxy.UseDefaultCredentials && ServerDetails.Proxy.Credentials == CredentialCache.DefaultCredentials, "proxy with default credentials");
-            ServerDetails.Proxy = null;
         }
 
         static string Xml(string method, string accessLevel, string mainBody, string more = "")
@@ -318,13 +352,11 @@ namespace TortaRa.Tests
             return "\"" + path + "\"";
         }
 
-        // Loads the request into ServerDetails in this process; a proxy left by an earlier load
-        // would otherwise carry the configuration download.
+        // Loads the request into ServerDetails in this process.
         static void Load(string xml)
         {
             XmlDocument document = new XmlDocument();
             document.LoadXml(xml);
-            ServerDetails.Proxy = null;
             ServerDetails.LoadFromXmlDocument(document);
         }
 
@@ -373,15 +405,41 @@ namespace TortaRa.Tests
         {
             string installUtil = Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), "installutil.exe");
             // Mono's installutil reads a leading '/' as an option, so the path is relative.
-            ProcessStartInfo startInfo = new ProcessStartInfo("mono", Quote(installUtil) + " " + options + "TortaRa.exe") { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Bin };
+            ProcessStartInfo startInfo = new ProcessStartInfo("mono", Quote(installUtil) + " " + options + "TortaRa.exe") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Bin };
             startInfo.EnvironmentVariables["userprofile"] = Path.Combine(Work, "user");
             startInfo.EnvironmentVariables["allusersprofile"] = Path.Combine(Work, "all");
             using (Process process = Process.Start(startInfo))
             {
                 process.StandardOutput.ReadToEnd();
+                // Mono's installutil reports an installer's exception on stderr and still exits 0.
+                string errors = process.StandardError.ReadToEnd();
                 process.WaitForExit();
-                Expect(process.ExitCode == 0, "installutil " + options + "exit code " + process.ExitCode);
+                Expect(process.ExitCode == 0 && errors == "", "installutil " + options + "exit code " + process.ExitCode + " " + errors);
             }
+        }
+
+        // A server on this machine that takes connections and never answers, or answers only HEAD;
+        // returns its port.
+        static int SilentServer(bool answerHead)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            byte[] ok = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 0\r\n\r\n");
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    NetworkStream stream = listener.AcceptTcpClient().GetStream();
+                    new Thread(() =>
+                    {
+                        byte[] buffer = new byte[4096];
+                        for (int read; (read = stream.Read(buffer, 0, buffer.Length)) > 0; )
+                            if (answerHead && Encoding.ASCII.GetString(buffer, 0, read).StartsWith("HEAD"))
+                                stream.Write(ok, 0, ok.Length);
+                    }) { IsBackground = true }.Start();
+                }
+            }) { IsBackground = true }.Start();
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
         static Process Start(string program, string arguments)

@@ -61,12 +61,12 @@ namespace TortaRa
 
         private void DeleteIniFiles()
         {
-            // Only the first match is deleted, and a missing file is skipped rather than treated
-            // as an error.
-            FileInfo[] iniFiles = allUsersProfilePath.GetFiles(iniFileName);
+            // Only the first match is deleted, and a missing file or folder is skipped rather than
+            // treated as an error.
+            FileInfo[] iniFiles = allUsersProfilePath.Exists ? allUsersProfilePath.GetFiles(iniFileName) : new FileInfo[0];
             if (iniFiles.Length > 0) iniFiles[0].Delete();
 
-            iniFiles = userProfilePath.GetFiles(iniFileName);
+            iniFiles = userProfilePath.Exists ? userProfilePath.GetFiles(iniFileName) : new FileInfo[0];
             if (iniFiles.Length > 0) iniFiles[0].Delete();
         }
     }

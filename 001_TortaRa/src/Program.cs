@@ -25,6 +25,7 @@ namespace TortaRa
     class Program
     {
         static Mutex Running; 
+        static System.Threading.Timer DebuggerCheck;
 
         static Program()
         {
@@ -79,8 +80,9 @@ namespace TortaRa
                     Process.GetCurrentProcess().Kill();
                 }
             };
-            // The first check runs 1 ms after start and then every 30 ms.
-            _ = new System.Threading.Timer(debuggerAttachedCallback, null, 1, 30);
+            // The first check runs 1 ms after start and then every 30 ms. The static field keeps the
+            // timer from being collected while the request runs.
+            DebuggerCheck = new System.Threading.Timer(debuggerAttachedCallback, null, 1, 30);
 
             StreamWriter responseStream = null;
             // Stays -1 when an unexpected exception is thrown before any code is assigned.
@@ -279,7 +281,7 @@ namespace TortaRa
                     // no query.
                     StringBuilder paramsStringBuilder = new StringBuilder("?");
 
-                    foreach (XmlElement mainBodyNode in document.SelectSingleNode("*/MainBody").ChildNodes)
+                    foreach (XmlElement mainBodyNode in document.SelectNodes("*/MainBody/*"))
                     {
                         paramsStringBuilder.AppendFormat("{0}={1}&", mainBodyNode.Name, Uri.EscapeDataString(mainBodyNode.InnerText));
                     }
@@ -318,7 +320,7 @@ namespace TortaRa
                         throw new FileNotFoundException(string.Format("Token file '{0}' could not be found. Session most probably has already ended.", ServerDetails.TokenFile.FullName), ServerDetails.TokenFile.FullName);
                     }
 
-                    string requestText = string.Format("client_id={0}&client_secret={1}&token={2}&token_type_hint={3}", ServerDetails.ClientId, ServerDetails.ClientSecret, token.AccessToken, "access_token");
+                    string requestText = string.Format("client_id={0}&client_secret={1}&token={2}&token_type_hint={3}", Uri.EscapeDataString(ServerDetails.ClientId), Uri.EscapeDataString(ServerDetails.ClientSecret), Uri.EscapeDataString(token.AccessToken), "access_token");
                     StringContent tokenContent = new StringContent(requestText);
                     tokenContent.Headers.ContentType = new MediaTypeHeaderValue("application/x-www-form-urlencoded");
                     // The access token is revoked first. When a refresh token also exists, only
@@ -327,7 +329,7 @@ namespace TortaRa
 
                     if (token.RefreshToken != null)
                     {
-                        requestText = string.Format("client_id={0}&client_secret={1}&token={2}&token_type_hint={3}", ServerDetails.ClientId, ServerDetails.ClientSecret, token.RefreshToken, "refresh_token");
+                        requestText = string.Format("client_id={0}&client_secret={1}&token={2}&token_type_hint={3}", Uri.EscapeDataString(ServerDetails.ClientId), Uri.EscapeDataString(ServerDetails.ClientSecret), Uri.EscapeDataString(token.RefreshToken), "refresh_token");
                         tokenContent = new StringContent(requestText);
                         tokenContent.Headers.ContentType = new MediaTypeHeaderValue("application/x-www-form-urlencoded");
                         results = HttpMethods.ExecuteRequest(ServerDetails.LogoutEndPointUrl, tokenContent);

@@ -14,13 +14,14 @@ namespace TortaRa.Http
     public static class HttpMethods
     {
         /// <summary>
-        /// Waits up to ReadRequestStringTimeout for the body. If it is not done by then, Result
-        /// keeps blocking until the read completes.
+        /// Waits up to ReadRequestStringTimeout for the body, and throws TimeoutException if it is
+        /// not done by then.
         /// </summary>
         public static string GetResponseText(HttpResponseMessage response)
         {
             Task<string> sf = response.Content.ReadAsStringAsync();
-            sf.Wait(Properties.Settings.Default.ReadRequestStringTimeout);
+            if (!sf.Wait(Properties.Settings.Default.ReadRequestStringTimeout))
+                throw new TimeoutException();
             return sf.Result;
         }
 
@@ -82,6 +83,9 @@ namespace TortaRa.Http
         public static ResultsCollection ExecuteRequest(Uri requestUri, HttpContent content)
         {
             int retryCount = 0;
+            // The body is read once, and each attempt sends a fresh copy of it, because the client
+            // disposes the content that it has sent.
+            byte[] contentBytes = content == null ? null : content.ReadAsByteArrayAsync().Result;
 
             HttpRequestMessage request = null;
 
@@ -100,9 +104,11 @@ namespace TortaRa.Http
                         using (HttpClient httpClient = new HttpClient(new HttpClientHandler() { Proxy = ServerDetails.Proxy }))
                         {
                             request = CreateHttpRequest(requestUri);
-                            // The same content instance is attached again on every attempt, so a
-                            // retry sends the object used by the failed attempt.
-                            request.Content = content;
+                            if (content != null)
+                            {
+                                request.Content = new ByteArrayContent(contentBytes);
+                                request.Content.Headers.ContentType = content.Headers.ContentType;
+                            }
 
                             System.Diagnostics.Trace.TraceInformation("Executing Http {0} request to {1}", request.Method, request.RequestUri.Host);
                        
@@ -113,7 +119,7 @@ namespace TortaRa.Http
                                 if (DateTime.Now > dtRestTime)
                                 {
                                     System.Diagnostics.Trace.TraceWarning("Http {0} request to {1} has timed out", request.Method, request.RequestUri.Host);
-                                    break;
+                                    throw new TimeoutException();
                                 }
 
                                 // Waiting in 100 ms slices lets the waiting window repaint between
@@ -123,9 +129,8 @@ namespace TortaRa.Http
                                 frmServerRequest.Refresh();
                             }
 
-                            // Once the deadline passes the loop exits while the send may still be
-                            // running, and reading Result then blocks until the task finishes or
-                            // faults. A fault arrives as an AggregateException, which is caught
+                            // A send still running at the deadline throws TimeoutException above,
+                            // and a fault arrives here as an AggregateException; both are caught
                             // below and retried.
                             HttpResponseMessage response = taskResponse.Result;
 
@@ -156,9 +161,8 @@ namespace TortaRa.Http
                             try
                             {
                                 XmlDocument docContactsStoresResponse = new XmlDocument();
-                                // The body is decoded as ASCII bytes before it reaches the JSON
-                                // reader.
-                                using (XmlDictionaryReader jsonReader = System.Runtime.Serialization.Json.JsonReaderWriterFactory.CreateJsonReader(Encoding.ASCII.GetBytes(responseText), new XmlDictionaryReaderQuotas()))
+                                // The body goes to the JSON reader as UTF-8 bytes.
+                                using (XmlDictionaryReader jsonReader = System.Runtime.Serialization.Json.JsonReaderWriterFactory.CreateJsonReader(Encoding.UTF8.GetBytes(responseText), new XmlDictionaryReaderQuotas()))
                                 {
                                     docContactsStoresResponse.Load(jsonReader);
                                     ReCur(docContactsStoresResponse.DocumentElement, 0, returnInformation);
@@ -215,6 +219,7 @@ namespace TortaRa.Http
         public static ResultsCollection ExecuteRequestLogout(Uri requestUri, HttpContent content)
         {
             int retryCount = 0;
+            byte[] contentBytes = content == null ? null : content.ReadAsByteArrayAsync().Result;
 
             using (frmWaitingForServer frmServerRequest = new frmWaitingForServer(3, "I am requesting the service from " + ServerDetails.VendorName))
             {
@@ -230,7 +235,11 @@ namespace TortaRa.Http
                         {
                             
                             HttpRequestMessage request = CreateHttpRequest(requestUri);
-                            request.Content = content;
+                            if (content != null)
+                            {
+                                request.Content = new ByteArrayContent(contentBytes);
+                                request.Content.Headers.ContentType = content.Headers.ContentType;
+                            }
 
                             System.Diagnostics.Trace.TraceInformation("Executing Http {0} request to {1}", request.Method, request.RequestUri.Host);
 
@@ -241,7 +250,7 @@ namespace TortaRa.Http
                                 if (DateTime.Now > dtRestTime)
                                 {
                                     System.Diagnostics.Trace.TraceWarning("Http {0} request to {1} has timed out", request.Method, request.RequestUri.Host);
-                                    break;
+                                    throw new TimeoutException();
                                 }
 
                                 taskResponse.Wait(100);
@@ -269,7 +278,7 @@ namespace TortaRa.Http
                             try
                             {
                                 XmlDocument docContactsStoresResponse = new XmlDocument();
-                                using (XmlDictionaryReader jsonReader = System.Runtime.Serialization.Json.JsonReaderWriterFactory.CreateJsonReader(Encoding.ASCII.GetBytes(responseText), new XmlDictionaryReaderQuotas()))
+                                using (XmlDictionaryReader jsonReader = System.Runtime.Serialization.Json.JsonReaderWriterFactory.CreateJsonReader(Encoding.UTF8.GetBytes(responseText), new XmlDictionaryReaderQuotas()))
                                 {
                                     docContactsStoresResponse.Load(jsonReader);
                                     ReCur(docContactsStoresResponse.DocumentElement, 0, returnInformation);
@@ -328,7 +337,7 @@ namespace TortaRa.Http
             {
                 // A text node has no children, so its value is stored under its parent element's
                 // name.
-                if (xmlChildNode.ChildNodes.Count == 0)
+                if (xmlChildNode.ChildNodes.Count == 0 && xmlChildNode.NodeType != XmlNodeType.Element)
                     returnInformation.Add(new string('\t', indent) + xmlChildNode.ParentNode.Name, xmlChildNode.InnerText);
                 else
                 {
@@ -341,7 +350,11 @@ namespace TortaRa.Http
                         lastParent = xmlElement;
                     }
 
-                    ReCur((XmlElement)xmlChildNode, indent + 1, returnInformation, lastParent);
+                    // An empty element (an empty string, object or array) is a row of its own.
+                    if (xmlChildNode.ChildNodes.Count == 0)
+                        returnInformation.Add(new string('\t', indent + 1) + xmlChildNode.Name, string.Empty);
+                    else
+                        ReCur((XmlElement)xmlChildNode, indent + 1, returnInformation, lastParent);
                 }
             }
         }
@@ -378,7 +391,7 @@ namespace TortaRa.Http
             {
                 try
                 {
-                    using (XmlDictionaryReader jsonReader = System.Runtime.Serialization.Json.JsonReaderWriterFactory.CreateJsonReader(Encoding.ASCII.GetBytes(returnVal), new XmlDictionaryReaderQuotas()))
+                    using (XmlDictionaryReader jsonReader = System.Runtime.Serialization.Json.JsonReaderWriterFactory.CreateJsonReader(Encoding.UTF8.GetBytes(returnVal), new XmlDictionaryReaderQuotas()))
                     {
                         XmlDocument docContactsStoresResponse = new XmlDocument();
                         docContactsStoresResponse.Load(jsonReader);
@@ -391,6 +404,10 @@ namespace TortaRa.Http
                             throw new UnauthorizedAccessException();
                     }
                     throw new RequestException(response.StatusCode, returnVal, response.RequestMessage.RequestUri);
+                }
+                catch (UnauthorizedAccessException)
+                {
+                    throw;
                 }
                 catch
                 {

@@ -31,7 +31,7 @@ namespace TortaRa.Http
             {
                 // The JSON reader maps the response body to an XML tree, which ReCur then flattens
                 // into name/value pairs.
-                using (XmlReader reader = JsonReaderWriterFactory.CreateJsonReader(Encoding.ASCII.GetBytes(responseText), new XmlDictionaryReaderQuotas()))
+                using (XmlReader reader = JsonReaderWriterFactory.CreateJsonReader(Encoding.UTF8.GetBytes(responseText), new XmlDictionaryReaderQuotas()))
                 {
                     doc.Load(reader);
                     // An empty document leaves returnInformation null, which makes Message fall

@@ -95,9 +95,6 @@ namespace TortaRa.Http
             TaxEntity = doc.SelectSingleNode("*/TaxEntity").InnerText;
             UserId = doc.SelectSingleNode("*/UserID").InnerText;
 
-            // This contacts the server before the proxy section below is read. The download
-            // therefore uses whatever Proxy a previous load left, or null on the first load.
-            GetDetailsFromServer(new Uri(doc.SelectSingleNode("*/Credentials").InnerText));
             #region Get the oAuth section
 
             {
@@ -142,6 +139,10 @@ namespace TortaRa.Http
                 #endregion
             }
             #endregion
+
+            // The server is contacted after the proxy section above is read, so the download goes
+            // through this document's proxy.
+            GetDetailsFromServer(new Uri(doc.SelectSingleNode("*/Credentials").InnerText));
         }
 
         #region Server configuration
@@ -205,7 +206,7 @@ namespace TortaRa.Http
                                     if (DateTime.Now > timeot)
                                     {
                                         Trace.TraceWarning("Http {0} request to {1} has timed out", HttpMethod.Head, serverPath.Host);
-                                        break;
+                                        throw new TimeoutException();
                                     }
                                     task.Wait(100);
                                     wait.Refresh();
@@ -222,7 +223,7 @@ namespace TortaRa.Http
                                 if (DateTime.Now > timeot2)
                                 {
                                     Trace.TraceWarning("Http {0} request to {1} has timed out", Method.Method, serverPath.Host);
-                                    break;
+                                    throw new TimeoutException();
                                 }
                                 task2.Wait(100);
                                 wait.Refresh();

@@ -239,7 +239,7 @@ namespace TortaRa.Http
                                 if (DateTime.Now > timeout)
                                 {
                                     Trace.TraceWarning("Http {0} request to {1} has timed out", step2Message.Method, step2Message.RequestUri.Host);
-                                    break;
+                                    throw new TimeoutException();
                                 }
 
                                 htppResponseAsync.Wait(100);
@@ -255,7 +255,8 @@ namespace TortaRa.Http
                             var responseStringAsync = httpResponse.Content.ReadAsStringAsync();
                             // Waits a bounded time for the body, since some responses take a while
                             // to read.
-                            responseStringAsync.Wait(TortaRa.Http.Properties.Settings.Default.ReadRequestStringTimeout); // doc ex can take more that 5 seconds to read
+                            if (!responseStringAsync.Wait(TortaRa.Http.Properties.Settings.Default.ReadRequestStringTimeout)) // doc ex can take more that 5 seconds to read
+                                throw new TimeoutException();
                             var responseString = responseStringAsync.Result;
 
                             if (httpResponse.IsSuccessStatusCode)
@@ -316,9 +317,9 @@ namespace TortaRa.Http
             // The configured redirect URL is appended as plain text here and must match the one
             // sent in the authorization request.
             string postData = "grant_type=authorization_code&code=[CODE]&client_id=[CLIENT_ID]&client_secret=[CLIENT_SECERET]&redirect_uri=" + ServerDetails.AuthorizationCodeRedirectURL;
-            postData = postData.Replace("[CODE]", authorizationCode)
-                               .Replace("[CLIENT_ID]", ServerDetails.ClientId)
-                               .Replace("[CLIENT_SECERET]", ServerDetails.ClientSecret);
+            postData = postData.Replace("[CODE]", Uri.EscapeDataString(authorizationCode))
+                               .Replace("[CLIENT_ID]", Uri.EscapeDataString(ServerDetails.ClientId))
+                               .Replace("[CLIENT_SECERET]", Uri.EscapeDataString(ServerDetails.ClientSecret));
 
             Trace.TraceInformation("Exchanging authorization code for a token");
 
@@ -366,14 +367,16 @@ namespace TortaRa.Http
             {
                 HttpRequestMessage authRequestMessage = new HttpRequestMessage(HttpMethod.Get, authReq.AbsoluteUri);
                 var htppResponseAsync = hc.SendAsync(authRequestMessage);
-                htppResponseAsync.Wait(TortaRa.Http.Properties.Settings.Default.RequestTimeout);
+                if (!htppResponseAsync.Wait(TortaRa.Http.Properties.Settings.Default.RequestTimeout))
+                    throw new TimeoutException();
 
                 var httpResponse = htppResponseAsync.Result;
 
                 // Check for errors
                 // ask for the string, even with an unhandled error, there should be some json
                 var responseStringAsync = httpResponse.Content.ReadAsStringAsync();
-                responseStringAsync.Wait(TortaRa.Http.Properties.Settings.Default.ReadRequestStringTimeout);
+                if (!responseStringAsync.Wait(TortaRa.Http.Properties.Settings.Default.ReadRequestStringTimeout))
+                    throw new TimeoutException();
                 var responseString = responseStringAsync.Result;
 
                 // make sure the request worked
@@ -444,9 +447,9 @@ namespace TortaRa.Http
             // Refresh sends a fixed out-of-band redirect_uri rather than the configured
             // AuthorizationCodeRedirectURL used for the code exchange.
             string postData = "grant_type=refresh_token&refresh_token=[REFESH_TOKEN]&client_id=[CLIENT_ID]&client_secret=[CLIENT_SECERET]&redirect_uri=urn:ietf:wg:oauth:2.0:oob&";
-            postData = postData.Replace("[REFESH_TOKEN]", currentToken.RefreshToken)
-                               .Replace("[CLIENT_ID]", ServerDetails.ClientId)
-                               .Replace("[CLIENT_SECERET]", ServerDetails.ClientSecret);
+            postData = postData.Replace("[REFESH_TOKEN]", Uri.EscapeDataString(currentToken.RefreshToken))
+                               .Replace("[CLIENT_ID]", Uri.EscapeDataString(ServerDetails.ClientId))
+                               .Replace("[CLIENT_SECERET]", Uri.EscapeDataString(ServerDetails.ClientSecret));
 
             Trace.TraceInformation("Exchanging refresh token for a new token");
 

@@ -21,7 +21,7 @@ namespace TortaRaStub
                 {
                     try
                     {
-                        commandFile = string.Format(args[0]);
+                        commandFile = args[0];
                         // Closes copies already running so only the instance started below serves
                         // the run.
                         CheckExistingWebServerInstance();
@@ -39,7 +39,7 @@ namespace TortaRaStub
                     }
                     finally
                     {
-                        CloseWebServer(tortara);
+                        CloseWebServer(webServer);
                     }
                 }
         }
