@@ -19,10 +19,10 @@ namespace TortaRa.Http
         /// </summary>
         public static string GetResponseText(HttpResponseMessage response)
         {
-            Task<string> sf = response.Content.ReadAsStringAsync();
-            if (!sf.Wait(Properties.Settings.Default.ReadRequestStringTimeout))
+            Task<string> readTask = response.Content.ReadAsStringAsync();
+            if (!readTask.Wait(Properties.Settings.Default.ReadRequestStringTimeout))
                 throw new TimeoutException();
-            return sf.Result;
+            return readTask.Result;
         }
 
         /// <summary>
@@ -113,10 +113,10 @@ namespace TortaRa.Http
                             System.Diagnostics.Trace.TraceInformation("Executing Http {0} request to {1}", request.Method, request.RequestUri.Host);
                        
                             Task<HttpResponseMessage> taskResponse = httpClient.SendAsync(request);
-                            DateTime dtRestTime = DateTime.Now.AddMilliseconds(Properties.Settings.Default.RequestTimeout);
+                            DateTime timeout = DateTime.Now.AddMilliseconds(Properties.Settings.Default.RequestTimeout);
                             while (!taskResponse.IsCompleted)
                             {
-                                if (DateTime.Now > dtRestTime)
+                                if (DateTime.Now > timeout)
                                 {
                                     System.Diagnostics.Trace.TraceWarning("Http {0} request to {1} has timed out", request.Method, request.RequestUri.Host);
                                     throw new TimeoutException();
@@ -160,12 +160,12 @@ namespace TortaRa.Http
                             // status code and headers.
                             try
                             {
-                                XmlDocument docContactsStoresResponse = new XmlDocument();
+                                XmlDocument responseDocument = new XmlDocument();
                                 // The body goes to the JSON reader as UTF-8 bytes.
                                 using (XmlDictionaryReader jsonReader = System.Runtime.Serialization.Json.JsonReaderWriterFactory.CreateJsonReader(Encoding.UTF8.GetBytes(responseText), new XmlDictionaryReaderQuotas()))
                                 {
-                                    docContactsStoresResponse.Load(jsonReader);
-                                    ReCur(docContactsStoresResponse.DocumentElement, 0, returnInformation);
+                                    responseDocument.Load(jsonReader);
+                                    ReCur(responseDocument.DocumentElement, 0, returnInformation);
                                 }
                             }
                             catch (Exception)
@@ -244,10 +244,10 @@ namespace TortaRa.Http
                             System.Diagnostics.Trace.TraceInformation("Executing Http {0} request to {1}", request.Method, request.RequestUri.Host);
 
                             Task<HttpResponseMessage> taskResponse = httpClient.SendAsync(request);
-                            DateTime dtRestTime = DateTime.Now.AddMilliseconds(Properties.Settings.Default.RequestTimeout);
+                            DateTime timeout = DateTime.Now.AddMilliseconds(Properties.Settings.Default.RequestTimeout);
                             while (!taskResponse.IsCompleted)
                             {
-                                if (DateTime.Now > dtRestTime)
+                                if (DateTime.Now > timeout)
                                 {
                                     System.Diagnostics.Trace.TraceWarning("Http {0} request to {1} has timed out", request.Method, request.RequestUri.Host);
                                     throw new TimeoutException();
@@ -277,11 +277,11 @@ namespace TortaRa.Http
                             
                             try
                             {
-                                XmlDocument docContactsStoresResponse = new XmlDocument();
+                                XmlDocument responseDocument = new XmlDocument();
                                 using (XmlDictionaryReader jsonReader = System.Runtime.Serialization.Json.JsonReaderWriterFactory.CreateJsonReader(Encoding.UTF8.GetBytes(responseText), new XmlDictionaryReaderQuotas()))
                                 {
-                                    docContactsStoresResponse.Load(jsonReader);
-                                    ReCur(docContactsStoresResponse.DocumentElement, 0, returnInformation);
+                                    responseDocument.Load(jsonReader);
+                                    ReCur(responseDocument.DocumentElement, 0, returnInformation);
                                 }
                             }
                             catch (Exception)
@@ -393,12 +393,12 @@ namespace TortaRa.Http
                 {
                     using (XmlDictionaryReader jsonReader = System.Runtime.Serialization.Json.JsonReaderWriterFactory.CreateJsonReader(Encoding.UTF8.GetBytes(returnVal), new XmlDictionaryReaderQuotas()))
                     {
-                        XmlDocument docContactsStoresResponse = new XmlDocument();
-                        docContactsStoresResponse.Load(jsonReader);
+                        XmlDocument responseDocument = new XmlDocument();
+                        responseDocument.Load(jsonReader);
 
                         // The JSON reader maps the top-level object to an element named "root", so
                         // this path reads a top-level "code" property.
-                        XmlNode code = docContactsStoresResponse.SelectSingleNode("root/code");
+                        XmlNode code = responseDocument.SelectSingleNode("root/code");
 
                         if (code != null && code.InnerText == "INVALID_CREDENTIALS")
                             throw new UnauthorizedAccessException();

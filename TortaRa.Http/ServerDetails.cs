@@ -200,10 +200,10 @@ namespace TortaRa.Http
                                 var task = httpClient.SendAsync(requestMessage);
                                 // Polls in 100 ms steps and refreshes the waiting form between
                                 // them, so the UI keeps painting during the blocking wait.
-                                DateTime timeot = DateTime.Now.AddMilliseconds(Properties.Settings.Default.RequestTimeout);
+                                DateTime timeout = DateTime.Now.AddMilliseconds(Properties.Settings.Default.RequestTimeout);
                                 while (!task.IsCompleted)
                                 {
-                                    if (DateTime.Now > timeot)
+                                    if (DateTime.Now > timeout)
                                     {
                                         Trace.TraceWarning("Http {0} request to {1} has timed out", HttpMethod.Head, serverPath.Host);
                                         throw new TimeoutException();
@@ -217,10 +217,10 @@ namespace TortaRa.Http
                                     throw new RequestException(response.StatusCode, HttpMethods.GetResponseText(response), serverPath);
                             }
                             var task2 = httpClient.GetByteArrayAsync(serverPath);
-                            DateTime timeot2 = DateTime.Now.AddMilliseconds(Properties.Settings.Default.RequestTimeout);
+                            DateTime timeout2 = DateTime.Now.AddMilliseconds(Properties.Settings.Default.RequestTimeout);
                             while (!task2.IsCompleted)
                             {
-                                if (DateTime.Now > timeot2)
+                                if (DateTime.Now > timeout2)
                                 {
                                     Trace.TraceWarning("Http {0} request to {1} has timed out", Method.Method, serverPath.Host);
                                     throw new TimeoutException();

@@ -85,7 +85,7 @@ namespace TortaRa.Http
             {
                 Trace.TraceInformation("Token file found");
                 byte[] buff = ReadTokenFile();
-                return DecyptTokenDetails(buff);
+                return DecryptTokenDetails(buff);
             }
             else
                 Trace.TraceInformation("Token file *NOT* found");
@@ -97,7 +97,7 @@ namespace TortaRa.Http
         /// </summary>
         /// <param name="buff"></param>
         /// <returns></returns>
-        private static Token DecyptTokenDetails(byte[] buff)
+        private static Token DecryptTokenDetails(byte[] buff)
         {
             using (MemoryStream ms = new MemoryStream())
             {
@@ -225,30 +225,30 @@ namespace TortaRa.Http
                     {
                         using (HttpClient hc = new HttpClient(new HttpClientHandler() { Proxy = ServerDetails.Proxy }))
                         {
-                            HttpRequestMessage step2Message = new HttpRequestMessage(HttpMethod.Post, ServerDetails.TokenEndPoint);
+                            HttpRequestMessage tokenRequestMessage = new HttpRequestMessage(HttpMethod.Post, ServerDetails.TokenEndPoint);
                             StringContent content = new StringContent(postData);
                             content.Headers.ContentType = new MediaTypeHeaderValue("application/x-www-form-urlencoded");
-                            step2Message.Content = content;
-                            var htppResponseAsync = hc.SendAsync(step2Message);
+                            tokenRequestMessage.Content = content;
+                            var httpResponseAsync = hc.SendAsync(tokenRequestMessage);
 
                             DateTime timeout = DateTime.Now.AddMilliseconds(TortaRa.Http.Properties.Settings.Default.RequestTimeout);
                             // Polls in 100 ms slices so the wait window can repaint, because this
                             // runs on the UI thread and no message loop pumps meanwhile.
-                            while (!htppResponseAsync.IsCompleted)
+                            while (!httpResponseAsync.IsCompleted)
                             {
                                 if (DateTime.Now > timeout)
                                 {
-                                    Trace.TraceWarning("Http {0} request to {1} has timed out", step2Message.Method, step2Message.RequestUri.Host);
+                                    Trace.TraceWarning("Http {0} request to {1} has timed out", tokenRequestMessage.Method, tokenRequestMessage.RequestUri.Host);
                                     throw new TimeoutException();
                                 }
 
-                                htppResponseAsync.Wait(100);
+                                httpResponseAsync.Wait(100);
 
                                 waitWindow.Refresh();
                             }
 
                             // Get the response back to the client
-                            var httpResponse = htppResponseAsync.Result;
+                            var httpResponse = httpResponseAsync.Result;
 
                             // Check for errors
                             // ask for the string, even with an unhandled error, there should be some json
@@ -316,10 +316,10 @@ namespace TortaRa.Http
         {
             // The configured redirect URL is appended as plain text here and must match the one
             // sent in the authorization request.
-            string postData = "grant_type=authorization_code&code=[CODE]&client_id=[CLIENT_ID]&client_secret=[CLIENT_SECERET]&redirect_uri=" + ServerDetails.AuthorizationCodeRedirectURL;
+            string postData = "grant_type=authorization_code&code=[CODE]&client_id=[CLIENT_ID]&client_secret=[CLIENT_SECRET]&redirect_uri=" + ServerDetails.AuthorizationCodeRedirectURL;
             postData = postData.Replace("[CODE]", Uri.EscapeDataString(authorizationCode))
                                .Replace("[CLIENT_ID]", Uri.EscapeDataString(ServerDetails.ClientId))
-                               .Replace("[CLIENT_SECERET]", Uri.EscapeDataString(ServerDetails.ClientSecret));
+                               .Replace("[CLIENT_SECRET]", Uri.EscapeDataString(ServerDetails.ClientSecret));
 
             Trace.TraceInformation("Exchanging authorization code for a token");
 
@@ -354,7 +354,7 @@ namespace TortaRa.Http
 
                 Trace.TraceInformation("Authorization Code obtained");
 
-                return ExchangeAuthCodeForToken(frm.AurthorizationCode);
+                return ExchangeAuthCodeForToken(frm.AuthorizationCode);
             }
         }
         /// <summary>
@@ -366,11 +366,11 @@ namespace TortaRa.Http
             using (HttpClient hc = new HttpClient(new HttpClientHandler(){Proxy = ServerDetails.Proxy}))
             {
                 HttpRequestMessage authRequestMessage = new HttpRequestMessage(HttpMethod.Get, authReq.AbsoluteUri);
-                var htppResponseAsync = hc.SendAsync(authRequestMessage);
-                if (!htppResponseAsync.Wait(TortaRa.Http.Properties.Settings.Default.RequestTimeout))
+                var httpResponseAsync = hc.SendAsync(authRequestMessage);
+                if (!httpResponseAsync.Wait(TortaRa.Http.Properties.Settings.Default.RequestTimeout))
                     throw new TimeoutException();
 
-                var httpResponse = htppResponseAsync.Result;
+                var httpResponse = httpResponseAsync.Result;
 
                 // Check for errors
                 // ask for the string, even with an unhandled error, there should be some json
@@ -446,10 +446,10 @@ namespace TortaRa.Http
         {
             // Refresh sends a fixed out-of-band redirect_uri rather than the configured
             // AuthorizationCodeRedirectURL used for the code exchange.
-            string postData = "grant_type=refresh_token&refresh_token=[REFESH_TOKEN]&client_id=[CLIENT_ID]&client_secret=[CLIENT_SECERET]&redirect_uri=urn:ietf:wg:oauth:2.0:oob&";
-            postData = postData.Replace("[REFESH_TOKEN]", Uri.EscapeDataString(currentToken.RefreshToken))
+            string postData = "grant_type=refresh_token&refresh_token=[REFRESH_TOKEN]&client_id=[CLIENT_ID]&client_secret=[CLIENT_SECRET]&redirect_uri=urn:ietf:wg:oauth:2.0:oob&";
+            postData = postData.Replace("[REFRESH_TOKEN]", Uri.EscapeDataString(currentToken.RefreshToken))
                                .Replace("[CLIENT_ID]", Uri.EscapeDataString(ServerDetails.ClientId))
-                               .Replace("[CLIENT_SECERET]", Uri.EscapeDataString(ServerDetails.ClientSecret));
+                               .Replace("[CLIENT_SECRET]", Uri.EscapeDataString(ServerDetails.ClientSecret));
 
             Trace.TraceInformation("Exchanging refresh token for a new token");
 

@@ -10,7 +10,7 @@ namespace TortaRa.Http
     /// </summary>
     public partial class frmAuthCodePage : Form
     {
-        public string AurthorizationCode { get; private set; }
+        public string AuthorizationCode { get; private set; }
 
         public frmAuthCodePage(Uri authorizationRequest)
         {
@@ -24,7 +24,7 @@ namespace TortaRa.Http
                 return;
 
             e.Cancel = true;
-            AurthorizationCode = HttpUtility.ParseQueryString(e.Url.Query)["code"];
+            AuthorizationCode = HttpUtility.ParseQueryString(e.Url.Query)["code"];
             DialogResult = DialogResult.OK;
         }
     }

@@ -70,7 +70,7 @@ namespace TortaRa
                 return -1;
             }
 
-            AddGlobalExcpetionHandlers();
+            AddGlobalExceptionHandlers();
 
             TimerCallback debuggerAttachedCallback = (state) =>
             {
@@ -215,7 +215,7 @@ namespace TortaRa
             return returnValue;
         }
 
-        private static void AddGlobalExcpetionHandlers()
+        private static void AddGlobalExceptionHandlers()
         {
             Application.ThreadException += (a,e) => { ProcessUnhandledException(e.Exception); };
             // This must run before any form is created, because the mode cannot be changed
@@ -251,7 +251,7 @@ namespace TortaRa
             XmlDocument document = new XmlDocument();
             document.Load(inputFile.FullName);
           
-            List<Exception> validatonErrors = new List<Exception>();
+            List<Exception> validationErrors = new List<Exception>();
 
             ValidationEventHandler eventHandler = delegate (object sender, ValidationEventArgs e)
             {
@@ -259,16 +259,16 @@ namespace TortaRa
                 // code 13.
                 if (e.Severity == XmlSeverityType.Error)
                 {
-                    validatonErrors.Add(e.Exception);
+                    validationErrors.Add(e.Exception);
                 }
             };
 
             document.Schemas.Add(string.Empty, "Request.xsd");
             document.Validate(eventHandler);
 
-            if (validatonErrors.Count > 0)
+            if (validationErrors.Count > 0)
             {
-                throw validatonErrors[0];
+                throw validationErrors[0];
             }
 
             ServerDetails.LoadFromXmlDocument(document);
