@@ -137,7 +137,7 @@ namespace TortaRa.Http
                             string responseText = ValidateResponse(response);
 
                             // For example, a 200 reply is stored as "200 (OK)".
-                            returnInformation.AddOrReplace("Http Status Code", string.Format("{0} ({1})", ((int)response.StatusCode).ToString(), response.StatusCode));
+                            returnInformation.AddOrReplace("Http Status Code", string.Format("{0} ({1})", (int)response.StatusCode, response.StatusCode));
                             // Only headers listed in ServerDetails.ResponseHeaders are kept,
                             // matched without regard to case. A header with several values adds
                             // one entry per value.
@@ -262,7 +262,7 @@ namespace TortaRa.Http
 
                             string responseText = ValidateResponse(response);
 
-                            returnInformation.AddOrReplace("Http Status Code", string.Format("{0} ({1})", ((int)response.StatusCode).ToString(), response.StatusCode));
+                            returnInformation.AddOrReplace("Http Status Code", string.Format("{0} ({1})", (int)response.StatusCode, response.StatusCode));
 
                             // Only the first X-CorrelationId value is kept. If the header is
                             // missing, no entry is added.

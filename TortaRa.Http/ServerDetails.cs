@@ -171,7 +171,7 @@ namespace TortaRa.Http
             VendorName = Regex.Match(value, "VendorName=(.*)").Groups[1].Value.Trim();
             string logoutURL = Regex.Match(value, "LogoutURL=(.*)").Groups[1].Value.Trim();
             // LogoutURL is optional, and an empty value leaves LogoutEndPointUrl null.
-            LogoutEndPointUrl = logoutURL == string.Empty ? null : new Uri(Regex.Match(value, "LogoutURL=(.*)").Groups[1].Value.Trim());
+            LogoutEndPointUrl = logoutURL == string.Empty ? null : new Uri(logoutURL);
 
 
             //Save it as a backup 

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -104,7 +103,7 @@ namespace TortaRa.Http
                 try
                 {
                     // obtain the encrypted token json
-                    string secString = SharedDll.GetValueFrom(buff.ToArray());
+                    string secString = SharedDll.GetValueFrom(buff);
 
                     // Create a memory stream to decrepted token json
                     // ready to descrilise
@@ -231,7 +230,7 @@ namespace TortaRa.Http
                             tokenRequestMessage.Content = content;
                             var httpResponseAsync = hc.SendAsync(tokenRequestMessage);
 
-                            DateTime timeout = DateTime.Now.AddMilliseconds(TortaRa.Http.Properties.Settings.Default.RequestTimeout);
+                            DateTime timeout = DateTime.Now.AddMilliseconds(Properties.Settings.Default.RequestTimeout);
                             // Polls in 100 ms slices so the wait window can repaint, because this
                             // runs on the UI thread and no message loop pumps meanwhile.
                             while (!httpResponseAsync.IsCompleted)
@@ -255,7 +254,7 @@ namespace TortaRa.Http
                             var responseStringAsync = httpResponse.Content.ReadAsStringAsync();
                             // Waits a bounded time for the body, since some responses take a while
                             // to read.
-                            if (!responseStringAsync.Wait(TortaRa.Http.Properties.Settings.Default.ReadRequestStringTimeout)) // doc ex can take more that 5 seconds to read
+                            if (!responseStringAsync.Wait(Properties.Settings.Default.ReadRequestStringTimeout)) // doc ex can take more that 5 seconds to read
                                 throw new TimeoutException();
                             var responseString = responseStringAsync.Result;
 
@@ -282,11 +281,9 @@ namespace TortaRa.Http
                                 // A non-success status is thrown as RequestException. It is
                                 // retried like any other failure, and GetToken inspects its
                                 // StatusCode once retries run out.
-                                RequestException ex = new RequestException(httpResponse.StatusCode,
-                                                                           responseString,
-                                                                           httpResponse.RequestMessage.RequestUri);
-
-                                throw ex;
+                                throw new RequestException(httpResponse.StatusCode,
+                                                           responseString,
+                                                           httpResponse.RequestMessage.RequestUri);
                             }
                         }
                     }
@@ -323,9 +320,7 @@ namespace TortaRa.Http
 
             Trace.TraceInformation("Exchanging authorization code for a token");
 
-            var ret = ExecuteTokenRequest(postData);
-
-            return ret;
+            return ExecuteTokenRequest(postData);
         }
         /// <summary>
         /// This method is used to obtain an use defined token from a previously acquired authorization
@@ -367,7 +362,7 @@ namespace TortaRa.Http
             {
                 HttpRequestMessage authRequestMessage = new HttpRequestMessage(HttpMethod.Get, authReq.AbsoluteUri);
                 var httpResponseAsync = hc.SendAsync(authRequestMessage);
-                if (!httpResponseAsync.Wait(TortaRa.Http.Properties.Settings.Default.RequestTimeout))
+                if (!httpResponseAsync.Wait(Properties.Settings.Default.RequestTimeout))
                     throw new TimeoutException();
 
                 var httpResponse = httpResponseAsync.Result;
@@ -375,18 +370,16 @@ namespace TortaRa.Http
                 // Check for errors
                 // ask for the string, even with an unhandled error, there should be some json
                 var responseStringAsync = httpResponse.Content.ReadAsStringAsync();
-                if (!responseStringAsync.Wait(TortaRa.Http.Properties.Settings.Default.ReadRequestStringTimeout))
+                if (!responseStringAsync.Wait(Properties.Settings.Default.ReadRequestStringTimeout))
                     throw new TimeoutException();
                 var responseString = responseStringAsync.Result;
 
                 // make sure the request worked
                 if (!httpResponse.IsSuccessStatusCode)
                 {
-                    var ex = new ValidateAuthorizationCodeRequestException(httpResponse.StatusCode,
+                    throw new ValidateAuthorizationCodeRequestException(httpResponse.StatusCode,
                                                responseString,
                                                httpResponse.RequestMessage.RequestUri);
-
-                    throw ex;
                 }
             }
         }
@@ -453,8 +446,7 @@ namespace TortaRa.Http
 
             Trace.TraceInformation("Exchanging refresh token for a new token");
 
-            var ret = ExecuteTokenRequest(postData);
-            return ret;
+            return ExecuteTokenRequest(postData);
         }
         /// <summary>
         /// Get a token, either from an existing one or from
@@ -488,21 +480,19 @@ namespace TortaRa.Http
                 throw new TokenException(message);
             }
 
-            Token ret;
             // A token with ExpiresIn of zero or less is never refreshed here and is returned as it
             // stands.
             if (currentToken.ExpiresIn > 0)
             {
                 // Has the time passed since the current token was obtained,
                 // more than the expired time
-                if (currentToken.TokenObtainedUTC.AddSeconds(currentToken.ExpiresIn - TortaRa.Http.Properties.Settings.Default.RefreshPriorToTokenExpires) < DateTime.UtcNow)
+                if (currentToken.TokenObtainedUTC.AddSeconds(currentToken.ExpiresIn - Properties.Settings.Default.RefreshPriorToTokenExpires) < DateTime.UtcNow)
                 {
                     Trace.TraceInformation("Refreshing Token using the refresh Token");
 
                     try
                     {
-                        ret = TokenRefresh(currentToken);
-                        return ret;
+                        return TokenRefresh(currentToken);
                     }
                     catch (RequestException ex)
                     {
@@ -513,10 +503,9 @@ namespace TortaRa.Http
                         {
                             msg += "\r\n\r\n Do you wish to Re-Authorize?";
 
-                            if (MessageBox.Show(msg, "error", MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1) == System.Windows.Forms.DialogResult.Yes)
+                            if (MessageBox.Show(msg, "error", MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1) == DialogResult.Yes)
                             {
-                                ret = GetTokenFromAuthorization();
-                                return ret;
+                                return GetTokenFromAuthorization();
                             }
                             else
                                 throw;

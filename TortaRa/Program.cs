@@ -54,7 +54,7 @@ namespace TortaRa
             if(ServicePointManager.SecurityProtocol < protocol)
             {
                 Trace.TraceInformation("Setting Security Protocol to " + protocol);
-                ServicePointManager.SecurityProtocol = (SecurityProtocolType)Settings.Default.TlsVersion;
+                ServicePointManager.SecurityProtocol = protocol;
             }
         }
 
