@@ -60,14 +60,14 @@ namespace TortaRa.Tests
             return failed == 0 ? 0 : 1;
         }
 
-        public static void Job1_GetWithOpenAccessWritesResponse()
+        public static void GetWithOpenAccessWritesResponse()
         {
             string request = Write("get", Xml("GET", "Open", "<a>1</a><b>x y</b><c>José</c>"));
             Expect(Run("TortaRa.exe", Quote(request)) == 0, "exit code 0");
             Has(Response(request), "Http Status Code:\t200 (OK)", "X-CorrelationId:\t", "\tmethod:\tGET", "\taccess:\topen", "\t\ta:\t1", "\t\tb:\tx y", "\t\tc:\tJosé");
         }
 
-        public static void Job2_PostSendsMainBodyAsJson()
+        public static void PostSendsMainBodyAsJson()
         {
             string request = Write("post", Xml("POST", "Open", "<qty>12</qty><one>5</one><neg>-3.5</neg><zero>0</zero><frac>0.25</frac><flag>true</flag><code>012</code><periodKey>2024</periodKey><taxYear>2024</taxYear><name>abc</name>"));
             Expect(Run("TortaRa.exe", Quote(request)) == 0, "exit code 0");
@@ -79,14 +79,14 @@ namespace TortaRa.Tests
             Expect(Response(empty).Contains("\tmethod:\tPOST") && !Response(empty).Contains("String"), "an empty MainBody is sent as {}");
         }
 
-        public static void Job3_ApplicationAccessSendsServerToken()
+        public static void ApplicationAccessSendsServerToken()
         {
             string request = Write("application", Xml("GET", "Application", ""));
             Expect(Run("TortaRa.exe", Quote(request)) == 0, "exit code 0");
             Has(Response(request), "\taccess:\tapplication");
         }
 
-        public static void Job4_UserAccessAuthorizesSavesAndRefreshesToken()
+        public static void UserAccessAuthorizesSavesAndRefreshesToken()
         {
             const string scopes = "<Scope>ledger:read</Scope><Scope>ledger:write</Scope>";
             File.Delete(TokenFile);
@@ -123,7 +123,7 @@ namespace TortaRa.Tests
             Expect(SavedToken().AccessToken != token.AccessToken, "the refreshed token is saved");
         }
 
-        public static void Job5_LogoutRevokesTokensAndRemovesTokenFile()
+        public static void LogoutRevokesTokensAndRemovesTokenFile()
         {
             string accessToken = SavedToken().AccessToken;
             string request = Write("logout", Xml("LOGOUT", "Open", ""));
@@ -144,7 +144,7 @@ namespace TortaRa.Tests
             Throws(() => HttpMethods.ExecuteRequest(ServerDetails.LogoutEndPointUrl, new StringContent("client_id=someone&client_secret=else&token=T")), new UnauthorizedAccessException().Message);
         }
 
-        public static void Job6_ServerConfigurationIsReadDecodedAndBackedUp()
+        public static void ServerConfigurationIsReadDecodedAndBackedUp()
         {
             string backup = Path.Combine(Work, "Server Details.bak");
             File.Delete(backup);
@@ -174,7 +174,7 @@ namespace TortaRa.Tests
             }
         }
 
-        public static void Job7_InvalidRequestIsDataError()
+        public static void InvalidRequestIsDataError()
         {
             string broken = Write("broken", "<Request><MainBody>");
             Expect(Run("TortaRa.exe", Quote(broken), "OK") == 13, "exit code 13 for XML that is not well-formed");
@@ -185,7 +185,7 @@ namespace TortaRa.Tests
             Has(Response(invalid), "Status Code: 13 (Data Error)", "Unknown");
         }
 
-        public static void Job7_HttpErrorWithJsonWritesItsFields()
+        public static void HttpErrorWithJsonWritesItsFields()
         {
             WriteToken(TokenFile, TokenJson("E1", "U1", "not-issued", 3600, DateTime.UtcNow));
             string request = Write("unauthorized", Xml("GET", "User", ""));
@@ -193,7 +193,7 @@ namespace TortaRa.Tests
             Has(Response(request), "Http Status Code: 401 (Unauthorized)", "code=INVALID_TOKEN", "message=The Bearer token is not one this server issued");
         }
 
-        public static void Job7_HttpErrorWithHtmlShowsThePage()
+        public static void HttpErrorWithHtmlShowsThePage()
         {
             string request = Write("not-found", Xml("GET", "Open", "").Replace("<LocalPath>items", "<LocalPath>../nothing"));
             string windows;
@@ -202,14 +202,14 @@ namespace TortaRa.Tests
             Has(Response(request), "NotFound(404)");
         }
 
-        public static void Job7_ArgumentAndInputFileErrors()
+        public static void ArgumentAndInputFileErrors()
         {
             Expect(Run("TortaRa.exe", "", "OK") == 160, "exit code 160 without an argument");
             Expect(Run("TortaRa.exe", Quote(Path.Combine(Work, "missing.xml")), "OK") == 2, "exit code 2 for a missing input file");
             Expect(!File.Exists(Path.Combine(Work, "missing.xml.response")), "no response file");
         }
 
-        public static void Job7_CancelledAuthorizationIs1223()
+        public static void CancelledAuthorizationIs1223()
         {
             File.Delete(TokenFile);
             string request = Write("cancelled", Xml("GET", "User", ""));
@@ -219,7 +219,7 @@ namespace TortaRa.Tests
             Has(Response(request), "Status Code: 1223", "Authorization Code not obtained, cancelled by user");
         }
 
-        public static void Job8_InstallerWritesAndRemovesIniFiles()
+        public static void InstallerWritesAndRemovesIniFiles()
         {
             string user = Path.Combine(Work, "user", "EvviRio", "TortaRa.ini");
             string allUsers = Path.Combine(Work, "all", "EvviRio", "TortaRa.ini");
@@ -232,7 +232,7 @@ namespace TortaRa.Tests
             Expect(!File.Exists(user) && !File.Exists(allUsers), "uninstall deletes both files");
         }
 
-        public static void Job9_StubReportsFailureInResponseFile()
+        public static void StubReportsFailureInResponseFile()
         {
             string folder = Path.Combine(Work, "stub");
             Directory.CreateDirectory(folder);
